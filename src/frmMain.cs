@@ -358,8 +358,8 @@ namespace sGeoponos
                         EpSynt = getEpeksergasiaSintagis(driver);
 
                         mlog("ES -> " + JsonConvert.SerializeObject(EpSynt));
-                        ilines++;
                     }
+                    ilines++;
 
 
                     mlog(EpSynt.idbtnAddLine);

@@ -62,6 +62,29 @@ namespace sGeoponos.Tests
         }
 
         [Fact]
+        public void A_direct_sale_is_invoiced_printed_and_recorded()
+        {
+            using (var run = new ProgramRun(xml => ProgramRun.Auto(xml).Replace("<mCommand>Οριστικοποίηση", "<mCommand>Άμεση Πώληση")
+                .Replace("<mInvoiceNumber>A-1001", "<mInvoiceNumber>B-2002").Replace("<mInvoiceDate>01/08/2026", "<mInvoiceDate>02/08/2026")))
+            {
+                Assert.True(run.Exited(240), "the program exits by itself");
+                string number = Number(run);
+                var p = ProgramRun.Prescription(number);
+                Assert.True((bool)p["sold"]);
+                Assert.Equal("B-2002", (string)p["invoice"]["number"]);
+                Assert.Equal("02/08/2026", (string)p["invoice"]["date"]);
+                Assert.True((bool)p["printed"]);
+                Assert.Equal(2, p["lines"].Count());
+
+                string today = DateTime.Now.ToString("yyyy-MM-dd");
+                var row = DatabaseTests.Row(4711);
+                Assert.Equal(number, (string)row["DiFySyntagh"]);
+                Assert.Equal(today, (string)row["DiFyHmeraSyn"]);
+                Assert.Equal(today, (string)row["DiFyHmeraOn"]);
+            }
+        }
+
+        [Fact]
         public void An_unknown_customer_is_registered_then_prescribed()
         {
             string afm = new Random().Next(100000000, 999999999).ToString();

@@ -28,7 +28,7 @@ function field(label, control) {
 }
 
 function shown(element) {
-    return element && $.contains(document.documentElement, element[0]);
+    return element && element.is(':visible');
 }
 
 function win(title) {
@@ -46,7 +46,9 @@ function msgbox(text, ok) {
     $('body').append(box);
 }
 
+// A popup hides when it closes, as ZK's do; a new one first clears the hidden ones.
 function popup() {
+    $('.z-popup:hidden').remove();
     var p = $('<div class="z-popup">').append($('<div class="z-popup-content">'));
     $('body').append(p);
     return p;
@@ -163,11 +165,12 @@ function prescriptionWindow() {
             sale.find('.z-popup-content').append(field('Αριθμός Παραστατικού', input('')),
                 field('Ημερομηνία Παραστατικού', input('')),
                 button('Επιβεβαίωση', function () {
+                    if (!shown(sale)) return;
                     var invoice = sale.find('input');
                     var sold = submit(w, draft, {number: invoice.eq(0).val(), date: invoice.eq(1).val()});
-                    sale.remove();
+                    sale.hide();
                     if (sold) w.remove();
-                }), button('Ακύρωση', function () { sale.remove(); }));
+                }), button('Ακύρωση', function () { sale.hide(); }));
         }),
         button('Ακύρωση', function () { w.remove(); }));
     return w;
@@ -182,11 +185,14 @@ function row(p, top) {
             $('<li>', {id: nid(), text: 'Προβολή'}).on('click', function () { menu.remove(); }),
             $('<li>', {id: nid(), text: 'Εκτύπωση'}).on('click', function () {
                 menu.remove();
-                if ($('.z-popup-content').length) return;
+                if ($('.z-popup-content:visible').length) return;
                 var print = popup();
                 print.find('.z-popup-content').append($('<span>', {id: nid(), text: 'Εκτύπωση συνταγής ' + p.number}),
-                    button('Εκτύπωση', function () { post('/api/print', {number: p.number}); print.remove(); }),
-                    button('Κλείσιμο', function () { print.remove(); }));
+                    button('Εκτύπωση', function () {
+                        if (!shown(print)) return;
+                        post('/api/print', {number: p.number});
+                        print.hide();
+                    }), button('Κλείσιμο', function () { print.hide(); }));
             })));
         $('body').append(menu);
     });

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
@@ -70,6 +71,10 @@ namespace sGeoponos.Tests
                 Pump(() => !tray.Visible);
                 Assert.Equal(FormWindowState.Normal, form.WindowState);
                 Assert.False(tray.Visible);
+                // Under Mono the form's Visible flag stays false here; the window manager shows it.
+                var onScreen = Process.Start(new ProcessStartInfo("xdotool", "search --onlyvisible --name \"" + form.Text + "\"")
+                    { UseShellExecute = false, RedirectStandardOutput = true });
+                Assert.NotEmpty(onScreen.StandardOutput.ReadToEnd().Trim());
             }
         }
     }

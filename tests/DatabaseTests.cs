@@ -15,16 +15,15 @@ namespace sGeoponos.Tests
     {
         internal const string State = "/tmp/sgeoponos/sqlserver.json";
 
-        internal static JObject Row(int code)
-        {
-            var tables = JObject.Parse(File.ReadAllText(State));
-            return tables["DiatheshFytoprostateytikvn"].Cast<JObject>().Single(r => (int)r["DiFyCode"] == code);
-        }
+        static JObject Row(JObject tables, int code) =>
+            tables["DiatheshFytoprostateytikvn"].Cast<JObject>().Single(r => (int)r["DiFyCode"] == code);
+
+        internal static JObject Row(int code) => Row(JObject.Parse(File.ReadAllText(State)), code);
 
         static void SetHmeraOn(int code, string value)
         {
             var tables = JObject.Parse(File.ReadAllText(State));
-            tables["DiatheshFytoprostateytikvn"].Cast<JObject>().Single(r => (int)r["DiFyCode"] == code)["DiFyHmeraOn"] = value;
+            Row(tables, code)["DiFyHmeraOn"] = value;
             File.WriteAllText(State, tables.ToString());
         }
 

@@ -124,7 +124,7 @@ class Portal(BaseHTTPRequestHandler):
         self.end_headers()
         self.wfile.write(body)
 
-    def json(self, data, headers=()):
+    def send_json(self, data, headers=()):
         self.reply(200, json.dumps(data, ensure_ascii=False).encode(), "application/json; charset=utf-8", headers)
 
     def user(self):
@@ -152,7 +152,7 @@ class Portal(BaseHTTPRequestHandler):
                     "user": user, "rows": rows, "crops": state["crops"], "substances": state["substances"]}).encode())
         elif url.path == "/api/customer":
             with lock:
-                self.json({"text": customer_text(query.get("afm", "").strip())})
+                self.send_json({"text": customer_text(query.get("afm", "").strip())})
         else:
             self.reply(404, b"Not found")
 
@@ -160,14 +160,14 @@ class Portal(BaseHTTPRequestHandler):
         body = json.loads(self.rfile.read(int(self.headers.get("Content-Length", 0))) or b"{}")
         if self.path == "/api/login":
             if not body.get("user") or not body.get("password"):
-                self.json({"error": "Συμπληρώστε όνομα χρήστη και κωδικό."})
+                self.send_json({"error": "Συμπληρώστε όνομα χρήστη και κωδικό."})
                 return
             sid = secrets.token_hex(16)
             sessions[sid] = body["user"]
-            self.json({"ok": True}, [("Set-Cookie", "sid=%s; Path=/" % sid)])
+            self.send_json({"ok": True}, [("Set-Cookie", "sid=%s; Path=/" % sid)])
         elif self.path in API and self.user():
             with lock:
-                self.json(API[self.path](body, self.user()))
+                self.send_json(API[self.path](body, self.user()))
         else:
             self.reply(403, b"Forbidden")
 

@@ -184,7 +184,7 @@ class Session(socketserver.BaseRequestHandler):
             offset, nchars = struct.unpack_from("<HH", data, at)
             return data[offset:offset + 2 * nchars]
         user = field(40).decode("utf-16-le")
-        # LOGIN7 scrambles the password: each byte's nibbles swapped, then XOR 0xA5.
+        # LOGIN7 scrambles the password (nibbles swapped, then XOR 0xA5); undo both.
         password = bytes(((b ^ 0xA5) << 4 & 0xF0) | ((b ^ 0xA5) >> 4) for b in field(44)).decode("utf-16-le")
         database = field(68).decode("utf-16-le") or args.database
         if user != args.user or password != args.password:

@@ -131,7 +131,7 @@ function customerWindow() {
 }
 
 // Sends the prescription once: with a sale, as sold with its invoice. A refusal shows why.
-function submit(w, draft, sale) {
+function submit(draft, sale) {
     if (draft.number || $('.z-messagebox').length) return false;
     var r = post('/api/prescriptions', {draft: draft.id, customer: draft.customer.val(), date: draft.date.val(),
                                         comments: draft.comments.val(), lines: draft.lines, sale: sale});
@@ -157,7 +157,7 @@ function prescriptionWindow() {
         button('Προσθήκη Νέας Γραμμής', function () { if (!shown(lines)) lines = lineDialog(draft); }),
         button('Προσωρινή Αποθήκευση'),
         button('Οριστικοποίηση', function () {
-            if (submit(w, draft, null)) msgbox('Η συνταγή ' + draft.number + ' οριστικοποιήθηκε.', function () { w.remove(); });
+            if (submit(draft, null)) msgbox('Η συνταγή ' + draft.number + ' οριστικοποιήθηκε.', function () { w.remove(); });
         }),
         button('Άμεση Πώληση', function () {
             if (draft.number || shown(sale)) return;
@@ -167,7 +167,7 @@ function prescriptionWindow() {
                 button('Επιβεβαίωση', function () {
                     if (!shown(sale)) return;
                     var invoice = sale.find('input');
-                    var sold = submit(w, draft, {number: invoice.eq(0).val(), date: invoice.eq(1).val()});
+                    var sold = submit(draft, {number: invoice.eq(0).val(), date: invoice.eq(1).val()});
                     sale.hide();
                     if (sold) w.remove();
                 }), button('Ακύρωση', function () { sale.hide(); }));

@@ -92,7 +92,7 @@ namespace sGeoponos.Tests
                 .Replace("ΠΑΠΑΔΟΠΟΥΛΟΣ", "ΝΙΚΟΛΑΟΥ").Replace("ΓΙΩΡΓΟΣ", "ΜΑΡΙΑ")))
             {
                 Assert.True(run.Exited(300), "the program exits by itself");
-                var customer = JObject.Parse(System.IO.File.ReadAllText(ProgramRun.PortalState))["customers"][afm];
+                var customer = ProgramRun.Portal["customers"][afm];
                 Assert.Equal("ΝΙΚΟΛΑΟΥ", (string)customer["last"]);
                 Assert.Equal("ΜΑΡΙΑ", (string)customer["first"]);
                 var p = ProgramRun.Prescription(Number(run));

@@ -50,10 +50,13 @@ namespace sGeoponos.Tests
 
         public string Results => File.Exists(Path.Combine(Dir, "Results.txt")) ? File.ReadAllText(Path.Combine(Dir, "Results.txt")) : null;
 
-        public static JObject Prescription(string number) =>
-            JObject.Parse(File.ReadAllText(PortalState))["prescriptions"].Cast<JObject>().SingleOrDefault(p => (string)p["number"] == number);
+        /// <summary>The portal stand-in's state: customers and prescriptions.</summary>
+        public static JObject Portal => JObject.Parse(File.ReadAllText(PortalState));
 
-        public static int Count => JObject.Parse(File.ReadAllText(PortalState))["prescriptions"].Count();
+        public static JObject Prescription(string number) =>
+            Portal["prescriptions"].Cast<JObject>().SingleOrDefault(p => (string)p["number"] == number);
+
+        public static int Count => Portal["prescriptions"].Count();
 
         public void Dispose()
         {

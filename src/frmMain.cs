@@ -1245,7 +1245,7 @@ namespace sGeoponos
             // the form is then hidden.
             if (perscription.mAutostart == true)
             {
-                btnStart.PerformClick();
+                btnStart_Click(btnStart, EventArgs.Empty);
                 this.Hide();
             }
 

@@ -53,6 +53,15 @@ namespace sGeoponos.Tests
         }
 
         [Fact]
+        public void Autostart_starts_the_run_before_the_form_is_shown()
+        {
+            using (new Beside(xml => xml.Replace("<mAutostart>false", "<mAutostart>true").Replace("<mBrowser>chrome", "<mBrowser>firefox")))
+            using (var form = new frmMain())
+                // No geckodriver is served here, so a run that started stops in LoadDrivers.
+                Assert.Throws<OpenQA.Selenium.DriverServiceNotFoundException>(() => Call(form, "frmMain_Load", form, EventArgs.Empty));
+        }
+
+        [Fact]
         public void Minimizing_goes_to_the_tray_and_a_click_restores()
         {
             using (new Beside())

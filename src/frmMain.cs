@@ -133,6 +133,9 @@ namespace sGeoponos
         /// </summary>
         private void LoadDrivers(prescription m_pre)
         {
+            // A driver left from an earlier press of Start is quit before a new one starts.
+            driver?.Quit();
+
             // ENABLE BY BROWSER
             // --------------------------------------------------------------
 
@@ -788,11 +791,11 @@ namespace sGeoponos
                     mLogResult(mGeoponosID.ToString(), NewPrescription, m_pre);
                 }
 
-                // Closes the browser window and exits the application only when the XML asks for
-                // it; otherwise both stay open.
+                // Quits the browser with its driver and exits the application only when the XML
+                // asks for it; otherwise both stay open.
                 if (m_pre.mCloseOnComplete)
                 {
-                    driver.Close();
+                    driver.Quit();
                     Application.Exit();
                 }
 

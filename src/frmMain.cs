@@ -1206,7 +1206,7 @@ namespace sGeoponos
                 string Message = "Δεν βρέθηκε το αρχείο sample.xml! H εφαρμογή θα τερματιστεί!";
                 mlog(Message);
                 MessageBox.Show(Message, "Προσοχή!", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                Application.Exit();
+                Environment.Exit(1);
             }
 
             using (var sr = new StreamReader(Application.StartupPath + "\\sample.xml"))

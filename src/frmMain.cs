@@ -220,10 +220,10 @@ namespace sGeoponos
              */
             ctl = "//div[@id='button']/div[2]/div/div[2]/div/div/div[12]/div/div/span/span";
             // Waits up to 60 seconds for the tile after login.
-            IWebElement btnProvisionsColb = waitMore.Until(d => d.FindElement(By.XPath(ctl)));
+            IWebElement btnPrescribing = waitMore.Until(d => d.FindElement(By.XPath(ctl)));
 
             mDelay(m_pre.mSpeed);
-            btnProvisionsColb.Click();
+            btnPrescribing.Click();
 
 
             mlog("Πατήθηκε η συνταγογράφηση!");
@@ -289,10 +289,10 @@ namespace sGeoponos
 
 
             IWebElement elmRoot = driver.FindElement(By.XPath("//button[@id='" + btnTag + "']/../../../../../.."));
-            IWebElement btnProsthDimioyrias = driver.FindElement(By.Id(btnCreatePrescriptionId));
+            IWebElement btnCreatePrescription = driver.FindElement(By.Id(btnCreatePrescriptionId));
 
 
-            btnProsthDimioyrias.Click();
+            btnCreatePrescription.Click();
 
             mDelay(m_pre.mSpeed);
             // The ids are read after "Δημιουργία" opens the edit window, because the fields exist
@@ -314,12 +314,12 @@ namespace sGeoponos
              *      1. CONTINUE
             */
 
-            string mclassText = "";
+            string mElementID = "";
             mlog("SPAN");
             // ID ΠΕΛΑΤΗ
-            IWebElement elm_span_sintayxosPancharis = driver.FindElements(By.Id(EpSynt.idPelatis)).FirstOrDefault();
-            elm_span_sintayxosPancharis.Clear();
-            elm_span_sintayxosPancharis.SendKeys(m_pre.mAFM);
+            IWebElement elm_span_pelatis = driver.FindElements(By.Id(EpSynt.idPelatis)).FirstOrDefault();
+            elm_span_pelatis.Clear();
+            elm_span_pelatis.SendKeys(m_pre.mAFM);
 
             mDelay(m_pre.mSpeed);
             IWebElement elm_span_ImeromeniaSint = driver.FindElements(By.Id(EpSynt.idDateSintagis)).FirstOrDefault();
@@ -405,8 +405,8 @@ namespace sGeoponos
 
                         if (element.Text == "Περιφερειακή ενότητα *")
                         {
-                            mclassText = element.GetAttribute("id");
-                            IWebElement elm_span_perif_enotita = driver.FindElement(By.XPath("//span[@id='" + mclassText + "']/../../.."));
+                            mElementID = element.GetAttribute("id");
+                            IWebElement elm_span_perif_enotita = driver.FindElement(By.XPath("//span[@id='" + mElementID + "']/../../.."));
                             IWebElement elm_input_perif_enotita = elm_span_perif_enotita.FindElements(By.TagName("input")).FirstOrDefault();
                             elm_input_perif_enotita.Clear();
                             js.ExecuteScript("$('#" + elm_input_perif_enotita.GetAttribute("id") + "').val(arguments[0]);", Convert.ToString(lin.mPerifEnotita));
@@ -415,8 +415,8 @@ namespace sGeoponos
                         }
                         else if (element.Text == "Δήμος *")
                         {
-                            mclassText = element.GetAttribute("id");
-                            IWebElement elm_span_dimos = driver.FindElement(By.XPath("//span[@id='" + mclassText + "']/../../.."));
+                            mElementID = element.GetAttribute("id");
+                            IWebElement elm_span_dimos = driver.FindElement(By.XPath("//span[@id='" + mElementID + "']/../../.."));
                             IWebElement elm_input_dimos = elm_span_dimos.FindElements(By.TagName("input")).FirstOrDefault();
                             elm_input_dimos.Clear();
                             js.ExecuteScript("$('#" + elm_input_dimos.GetAttribute("id") + "').val(arguments[0]);", Convert.ToString(lin.mDimos));
@@ -424,8 +424,8 @@ namespace sGeoponos
                         }
                         else if (element.Text == "Έκταση/Κιλά")
                         {
-                            mclassText = element.GetAttribute("id");
-                            IWebElement elm_span_ektasi_kila = driver.FindElement(By.XPath("//span[@id='" + mclassText + "']/../../.."));
+                            mElementID = element.GetAttribute("id");
+                            IWebElement elm_span_ektasi_kila = driver.FindElement(By.XPath("//span[@id='" + mElementID + "']/../../.."));
                             IWebElement elm_input_ektasi_kila = elm_span_ektasi_kila.FindElements(By.TagName("input")).FirstOrDefault();
                             elm_input_ektasi_kila.Clear();
                             js.ExecuteScript("$('#" + elm_input_ektasi_kila.GetAttribute("id") + "').val(arguments[0]);", Convert.ToString(lin.mEktasiKila));
@@ -433,30 +433,30 @@ namespace sGeoponos
                         }
                         else if (element.Text == "Καλλιέργεια *")
                         {
-                            mclassText = element.GetAttribute("id");
-                            IWebElement elm_span_kalliergeia = driver.FindElement(By.XPath("//span[@id='" + mclassText + "']/../../.."));
+                            mElementID = element.GetAttribute("id");
+                            IWebElement elm_span_kalliergeia = driver.FindElement(By.XPath("//span[@id='" + mElementID + "']/../../.."));
                             IWebElement elm_input_kalliergeia = elm_span_kalliergeia.FindElements(By.TagName("input")).FirstOrDefault();
                             elm_input_kalliergeia.Clear();
                             mDelay(m_pre.mSpeed);
                             js.ExecuteScript("$('#" + elm_input_kalliergeia.GetAttribute("id") + "').val(arguments[0]);", Convert.ToString(lin.mKalliergia));
                             mlog("Καλλιέργεια * - ID: " + elm_input_kalliergeia.GetAttribute("id"));
 
-                            mclassText = elm_input_kalliergeia.GetAttribute("id");
+                            mElementID = elm_input_kalliergeia.GetAttribute("id");
                             // These widgets share one id stem. The text input ends in "-real", its
                             // dropdown button in "-btn" and its popup list in "-pp", so the other
                             // two ids are derived from the input id.
-                            string mButtonID = mclassText.Replace("-real", "-btn");
+                            string mButtonID = mElementID.Replace("-real", "-btn");
                             IWebElement elm_btn_kalliergia = elm_span_kalliergeia.FindElements(By.Id(mButtonID)).FirstOrDefault();
                             elm_btn_kalliergia.Click();
                             mDelay(m_pre.mSpeed);
                             try
                             {
-                                string batID = "";
-                                batID = mclassText.Replace("-real", "-pp");
+                                string mPopupID = "";
+                                mPopupID = mElementID.Replace("-real", "-pp");
                                 // Picks the first cell of the popup list. If the popup does not
                                 // show within 30 seconds, the failure is only logged and the line
                                 // continues with the typed value.
-                                IWebElement select_kalliergeia = wait.Until(d => d.FindElement(By.XPath("//*[@id='"+batID+"']//table//td[1]")));
+                                IWebElement select_kalliergeia = wait.Until(d => d.FindElement(By.XPath("//*[@id='"+mPopupID+"']//table//td[1]")));
 
                                 select_kalliergeia.Click();
                             }
@@ -468,8 +468,8 @@ namespace sGeoponos
                         }
                         else if (element.Text == "Αιτία *")
                         {
-                            mclassText = element.GetAttribute("id");
-                            IWebElement elm_span_aitia = driver.FindElement(By.XPath("//span[@id='" + mclassText + "']/../../.."));
+                            mElementID = element.GetAttribute("id");
+                            IWebElement elm_span_aitia = driver.FindElement(By.XPath("//span[@id='" + mElementID + "']/../../.."));
                             IWebElement elm_input_aitia = elm_span_aitia.FindElements(By.TagName("input")).FirstOrDefault();
                             elm_input_aitia.Clear();
                             js.ExecuteScript("$('#" + elm_input_aitia.GetAttribute("id") + "').val(arguments[0]);", Convert.ToString(lin.mAitia));
@@ -478,8 +478,8 @@ namespace sGeoponos
                         }
                         else if (element.Text == "Δραστική Ουσία *")
                         {
-                            mclassText = element.GetAttribute("id");
-                            IWebElement elm_span_drastiki_ousia = driver.FindElement(By.XPath("//span[@id='" + mclassText + "']/../../.."));
+                            mElementID = element.GetAttribute("id");
+                            IWebElement elm_span_drastiki_ousia = driver.FindElement(By.XPath("//span[@id='" + mElementID + "']/../../.."));
                             IWebElement elm_input_drastiki_ousia = elm_span_drastiki_ousia.FindElements(By.TagName("input")).FirstOrDefault();
                             elm_input_drastiki_ousia.Clear();
                             elm_input_drastiki_ousia.SendKeys(lin.m_drastiki_ousia);
@@ -487,8 +487,8 @@ namespace sGeoponos
                             mDelay(m_pre.mSpeed);
                             mlog("Δραστική Ουσία * - ID: " + elm_input_drastiki_ousia.GetAttribute("id"));
 
-                            mclassText  = elm_input_drastiki_ousia.GetAttribute("id");
-                            string mButtonID = mclassText.Replace("-real", "-btn");
+                            mElementID  = elm_input_drastiki_ousia.GetAttribute("id");
+                            string mButtonID = mElementID.Replace("-real", "-btn");
                             mDelay(m_pre.mSpeed);
                             mlog("Clicking Button [" + mButtonID + "]");
                             IWebElement elm_btn_drastiki_ousia = driver.FindElements(By.Id(mButtonID)).FirstOrDefault();
@@ -503,14 +503,14 @@ namespace sGeoponos
 
                             try
                             {
-                                string batID = "";
-                                batID = mclassText.Replace("-real", "-pp");
-                                mlog("Wait for list Button [" + batID + "]");
+                                string mPopupID = "";
+                                mPopupID = mElementID.Replace("-real", "-pp");
+                                mlog("Wait for list Button [" + mPopupID + "]");
                                 mDelay(m_pre.mSpeed);
                                 // Here the second row's first cell is clicked, unlike the crop
                                 // list, which takes the first cell. A timeout is logged and the
                                 // line continues.
-                                IWebElement select_drastiki_ousia = wait.Until(d => d.FindElement(By.XPath("//*[@id='" + batID + "']//table//tr[2]//td[1]/div")));
+                                IWebElement select_drastiki_ousia = wait.Until(d => d.FindElement(By.XPath("//*[@id='" + mPopupID + "']//table//tr[2]//td[1]/div")));
                                 select_drastiki_ousia.Click();
 
                                 mlog("Clicked [" + select_drastiki_ousia.GetAttribute("id") + "]");
@@ -525,19 +525,19 @@ namespace sGeoponos
                         }
                         else if (element.Text == "Σκεύασμα *")
                         {
-                            mclassText = element.GetAttribute("id");
-                            IWebElement elm_span_skevasma = driver.FindElement(By.XPath("//span[@id='" + mclassText + "']/../../.."));
-                            IWebElement elm_input_skevasm = elm_span_skevasma.FindElements(By.TagName("input")).FirstOrDefault();
-                            elm_input_skevasm.Clear();
-                            elm_input_skevasm.SendKeys(lin.m_skeyasma);
-                            js.ExecuteScript("$('#" + elm_input_skevasm.GetAttribute("id") + "').val(arguments[0]);", lin.m_skeyasma.Trim());
+                            mElementID = element.GetAttribute("id");
+                            IWebElement elm_span_skevasma = driver.FindElement(By.XPath("//span[@id='" + mElementID + "']/../../.."));
+                            IWebElement elm_input_skevasma = elm_span_skevasma.FindElements(By.TagName("input")).FirstOrDefault();
+                            elm_input_skevasma.Clear();
+                            elm_input_skevasma.SendKeys(lin.m_skeyasma);
+                            js.ExecuteScript("$('#" + elm_input_skevasma.GetAttribute("id") + "').val(arguments[0]);", lin.m_skeyasma.Trim());
                             mDelay(m_pre.mSpeed);
-                            mlog("Σκεύασμα * - ID: " + elm_input_skevasm.GetAttribute("id"));
+                            mlog("Σκεύασμα * - ID: " + elm_input_skevasma.GetAttribute("id"));
                         }
                         else if (element.Text == "Ποσότητα *")
                         {
-                            mclassText = element.GetAttribute("id");
-                            IWebElement elm_span_posotita = driver.FindElement(By.XPath("//span[@id='" + mclassText + "']/../../.."));
+                            mElementID = element.GetAttribute("id");
+                            IWebElement elm_span_posotita = driver.FindElement(By.XPath("//span[@id='" + mElementID + "']/../../.."));
                             IWebElement elm_input_posotita = elm_span_posotita.FindElements(By.TagName("input")).FirstOrDefault();
                             elm_input_posotita.Clear();
                             elm_input_posotita.SendKeys(lin.m_posotita);
@@ -545,8 +545,8 @@ namespace sGeoponos
                         }
                         else if (element.Text == "Περ/νο Συσκευασίας*")
                         {
-                            mclassText = element.GetAttribute("id");
-                            IWebElement elm_span_sysk = driver.FindElement(By.XPath("//span[@id='" + mclassText + "']/../../.."));
+                            mElementID = element.GetAttribute("id");
+                            IWebElement elm_span_sysk = driver.FindElement(By.XPath("//span[@id='" + mElementID + "']/../../.."));
                             IWebElement elm_input_sysk = elm_span_sysk.FindElements(By.TagName("input")).FirstOrDefault();
                             elm_input_sysk.Clear();
                             elm_input_sysk.SendKeys(lin.m_periexomeno_sysk);
@@ -554,8 +554,8 @@ namespace sGeoponos
                         }
                         else if (element.Text == "Μονάδα Μέτρησης *")
                         {
-                            mclassText = element.GetAttribute("id");
-                            IWebElement elm_span_monada = driver.FindElement(By.XPath("//span[@id='" + mclassText + "']/../../.."));
+                            mElementID = element.GetAttribute("id");
+                            IWebElement elm_span_monada = driver.FindElement(By.XPath("//span[@id='" + mElementID + "']/../../.."));
                             IWebElement elm_input_monada = elm_span_monada.FindElements(By.TagName("input")).FirstOrDefault();
                             elm_input_monada.Clear();
                             elm_input_monada.SendKeys(lin.m_monada);
@@ -564,8 +564,8 @@ namespace sGeoponos
                         }
                         else if (element.Text == "Ποσότητα ψεκαστικού διαλύματος")
                         {
-                            mclassText = element.GetAttribute("id");
-                            IWebElement elm_span_dialima = driver.FindElement(By.XPath("//span[@id='" + mclassText + "']/../../.."));
+                            mElementID = element.GetAttribute("id");
+                            IWebElement elm_span_dialima = driver.FindElement(By.XPath("//span[@id='" + mElementID + "']/../../.."));
                             IWebElement elm_input_dialima = elm_span_dialima.FindElements(By.TagName("textarea")).FirstOrDefault();
                             elm_input_dialima.Clear();
                             elm_input_dialima.SendKeys(lin.m_posotita_psekastikou_dialimatos);
@@ -573,8 +573,8 @@ namespace sGeoponos
                         }
                         else if (element.Text == "Αριθμός εφαρμογών")
                         {
-                            mclassText = element.GetAttribute("id");
-                            IWebElement elm_span_arithmos_efar = driver.FindElement(By.XPath("//span[@id='" + mclassText + "']/../../.."));
+                            mElementID = element.GetAttribute("id");
+                            IWebElement elm_span_arithmos_efar = driver.FindElement(By.XPath("//span[@id='" + mElementID + "']/../../.."));
                             IWebElement elm_input_arithmos_efar = elm_span_arithmos_efar.FindElements(By.TagName("textarea")).FirstOrDefault();
                             elm_input_arithmos_efar.Clear();
                             elm_input_arithmos_efar.SendKeys(lin.m_arithmos_efarmogon);
@@ -583,8 +583,8 @@ namespace sGeoponos
                         }
                         else if (element.Text == "Δοσολογία")
                         {
-                            mclassText = element.GetAttribute("id");
-                            IWebElement elm_span_dosologia = driver.FindElement(By.XPath("//span[@id='" + mclassText + "']/../../.."));
+                            mElementID = element.GetAttribute("id");
+                            IWebElement elm_span_dosologia = driver.FindElement(By.XPath("//span[@id='" + mElementID + "']/../../.."));
                             IWebElement elm_input_dosologia = elm_span_dosologia.FindElements(By.TagName("textarea")).FirstOrDefault();
                             elm_input_dosologia.Clear();
                             elm_input_dosologia.SendKeys(lin.m_dosologia);
@@ -593,8 +593,8 @@ namespace sGeoponos
                         }
                         else if (element.Text == "Μεσοδιάστημα Ψεκασμών")
                         {
-                            mclassText = element.GetAttribute("id");
-                            IWebElement elm_span_mesodiastima_psek = driver.FindElement(By.XPath("//span[@id='" + mclassText + "']/../../.."));
+                            mElementID = element.GetAttribute("id");
+                            IWebElement elm_span_mesodiastima_psek = driver.FindElement(By.XPath("//span[@id='" + mElementID + "']/../../.."));
                             IWebElement elm_input_mesodiastima_psek = elm_span_mesodiastima_psek.FindElements(By.TagName("textarea")).FirstOrDefault();
                             elm_input_mesodiastima_psek.Clear();
                             elm_input_mesodiastima_psek.SendKeys(lin.m_mesodiastima_psekasmon);
@@ -603,8 +603,8 @@ namespace sGeoponos
                         }
                         else if (element.Text == "Χρήση από τον Ιδιο" && lin.m_xrisi_apo_ton_idio == true)
                         {
-                            mclassText = element.GetAttribute("id");
-                            IWebElement elm_span_radio = driver.FindElement(By.XPath("//span[@id='" + mclassText + "']/../../.."));
+                            mElementID = element.GetAttribute("id");
+                            IWebElement elm_span_radio = driver.FindElement(By.XPath("//span[@id='" + mElementID + "']/../../.."));
                             IWebElement elm_input_radio = elm_span_radio.FindElements(By.TagName("input")).FirstOrDefault();
 
                             js.ExecuteScript("$('#" + elm_input_radio.GetAttribute("id") + "').trigger('click');");
@@ -613,8 +613,8 @@ namespace sGeoponos
                         }
                         else if (element.Text == "Επιλογη Χρήστη" && lin.m_xrisi_apo_ton_idio == false)
                         {
-                            mclassText = element.GetAttribute("id");
-                            IWebElement elm_span_VAT_via = driver.FindElement(By.XPath("//span[@id='" + mclassText + "']/../../.."));
+                            mElementID = element.GetAttribute("id");
+                            IWebElement elm_span_VAT_via = driver.FindElement(By.XPath("//span[@id='" + mElementID + "']/../../.."));
                             IWebElement elm_input_VAT_via = elm_span_VAT_via.FindElements(By.TagName("input")).FirstOrDefault();
                             elm_input_VAT_via.Clear();
                             elm_input_VAT_via.SendKeys(lin.m_xrisi_apo_afm);
@@ -622,8 +622,8 @@ namespace sGeoponos
                         }
                         else if (element.Text == "Διάστημα αναμονής προ συγκομιδής")
                         {
-                            mclassText = element.GetAttribute("id");
-                            IWebElement elm_span_diastima_anam_preSyg = driver.FindElement(By.XPath("//span[@id='" + mclassText + "']/../../.."));
+                            mElementID = element.GetAttribute("id");
+                            IWebElement elm_span_diastima_anam_preSyg = driver.FindElement(By.XPath("//span[@id='" + mElementID + "']/../../.."));
                             IWebElement elm_input_diastima_anam_preSyg = elm_span_diastima_anam_preSyg.FindElements(By.TagName("textarea")).FirstOrDefault();
                             elm_input_diastima_anam_preSyg.Clear();
                             elm_input_diastima_anam_preSyg.SendKeys(lin.m_diastima_anamonhs);
@@ -631,8 +631,8 @@ namespace sGeoponos
                         }
                         else if (element.Text == "Συνδυασμός με άλλα γεωργικά φάρμακα")
                         {
-                            mclassText = element.GetAttribute("id");
-                            IWebElement elm_span_syn_me_alla = driver.FindElement(By.XPath("//span[@id='" + mclassText + "']/../../.."));
+                            mElementID = element.GetAttribute("id");
+                            IWebElement elm_span_syn_me_alla = driver.FindElement(By.XPath("//span[@id='" + mElementID + "']/../../.."));
                             IWebElement elm_input_syn_me_alla = elm_span_syn_me_alla.FindElements(By.TagName("textarea")).FirstOrDefault();
                             elm_input_syn_me_alla.Clear();
                             elm_input_syn_me_alla.SendKeys(lin.m_syndiasmos_me_alla);
@@ -640,8 +640,8 @@ namespace sGeoponos
                         }
                         else if (element.Text == "Στάδιο Εφαρμογής")
                         {
-                            mclassText = element.GetAttribute("id");
-                            IWebElement elm_span_stadio_ef = driver.FindElement(By.XPath("//span[@id='" + mclassText + "']/../../.."));
+                            mElementID = element.GetAttribute("id");
+                            IWebElement elm_span_stadio_ef = driver.FindElement(By.XPath("//span[@id='" + mElementID + "']/../../.."));
                             IWebElement elm_input_stadio_ef = elm_span_stadio_ef.FindElements(By.TagName("textarea")).FirstOrDefault();
                             elm_input_stadio_ef.Clear();
                             elm_input_stadio_ef.SendKeys(lin.m_stadio_efarmogis);
@@ -649,8 +649,8 @@ namespace sGeoponos
                         }
                         else if (element.Text == "Λοιπές Οδηγίες")
                         {
-                            mclassText = element.GetAttribute("id");
-                            IWebElement elm_span_loipes_odigies = driver.FindElement(By.XPath("//span[@id='" + mclassText + "']/../../.."));
+                            mElementID = element.GetAttribute("id");
+                            IWebElement elm_span_loipes_odigies = driver.FindElement(By.XPath("//span[@id='" + mElementID + "']/../../.."));
                             IWebElement elm_input_loipes_odigies = elm_span_loipes_odigies.FindElements(By.TagName("textarea")).FirstOrDefault();
                             elm_input_loipes_odigies.Clear();
                             // Only the first 150 characters are sent. For example, a 200-character
@@ -741,8 +741,8 @@ namespace sGeoponos
                         // The direct-sale button is focused, clicked natively and then clicked by
                         // script before the invoice popup is filled.
                         js.ExecuteScript("$('#" + EpSynt.idbtnAmesiPolisi + "')[0].focus();");
-                        IWebElement elm_btn_Orisitikopoiisi = driver.FindElement(By.Id(EpSynt.idbtnAmesiPolisi));
-                        elm_btn_Orisitikopoiisi.Click();
+                        IWebElement elm_btn_AmesiPolisi = driver.FindElement(By.Id(EpSynt.idbtnAmesiPolisi));
+                        elm_btn_AmesiPolisi.Click();
 
                         js.ExecuteScript("$('#" + EpSynt.idbtnAmesiPolisi + "')[0].click();");
 
@@ -816,12 +816,12 @@ namespace sGeoponos
         {
             List<IWebElement> btns = driver.FindElement(By.ClassName("z-popup-content")).FindElements(By.TagName("input")).ToList();
 
-            int iii = 0;
+            int iinputs = 0;
             foreach (var element in btns)
             {
                 mlog("ΑΜΕΣΗ ΠΩΛΗΣΗ: " + element.GetAttribute("id"));
                 
-                if (iii == 0)
+                if (iinputs == 0)
                 {
                     element.Clear();
                     element.SendKeys(m_pre.mInvoiceNumber);
@@ -834,7 +834,7 @@ namespace sGeoponos
                     js.ExecuteScript("$('#" + element.GetAttribute("id") + "').val(arguments[0]);", m_pre.mInvoiceDate);
                     break;
                 }
-                iii++;
+                iinputs++;
             }
             btns.Clear();
             btns = driver.FindElement(By.ClassName("z-popup-content")).FindElements(By.TagName("button")).ToList();
@@ -884,14 +884,14 @@ namespace sGeoponos
             IWebElement menuPopup = wait.Until(d => d.FindElement(By.ClassName("z-menupopup-content")));
             btns = menuPopup.FindElements(By.TagName("li")).ToList();
 
-            int cb = 0;
+            int iitems = 0;
             foreach (IWebElement element in btns)
             {
                 mlog("Εκτυπωση Συνταγης: " + element.GetAttribute("id")); 
 
-                if (cb == 0)
+                if (iitems == 0)
                 {
-                    cb++;
+                    iitems++;
                     continue;
                 }
                 js.ExecuteScript("$('#" + element.GetAttribute("id") + "')[0].click();");
@@ -937,8 +937,8 @@ namespace sGeoponos
             List<IWebElement> inputs = drv.FindElements(By.TagName("input")).ToList();
 
 
-            IWebElement elm_span_sintayxosPancharis = drv.FindElement(By.Id(EpSynt.idPelatis));
-            string customer = elm_span_sintayxosPancharis.GetAttribute("value");
+            IWebElement elm_span_pelatis = drv.FindElement(By.Id(EpSynt.idPelatis));
+            string customer = elm_span_pelatis.GetAttribute("value");
 
             // Only a value longer than 10 characters counts as an existing customer. A value of 10
             // characters or fewer, including an empty field, is treated as unregistered and starts
@@ -1089,7 +1089,7 @@ namespace sGeoponos
             EpeksergasiaSintagis EpSynt = new EpeksergasiaSintagis();
             
             string headerWindow = "";
-            string elmeSpanText = "";
+            string elmSpanID = "";
             bool HFound = false;
             // Tries up to 3 times, with no delay between them, to find the prescription window
             // header, and continues whether or not it was found.
@@ -1126,25 +1126,25 @@ namespace sGeoponos
                 // Its label span id is also kept in mCustomerRootID.
                 if (element.Text == "Πελάτης")
                 {
-                    elmeSpanText = element.GetAttribute("id");
-                    mCustomerRootID = elmeSpanText;
-                    IWebElement elm_span_sintayxosPancharis = driver.FindElement(By.XPath("//span[@id='" + elmeSpanText + "']/../../.."));            
-                    IWebElement elm_sintayxosPancharis = elm_span_sintayxosPancharis.FindElements(By.TagName("input")).FirstOrDefault();
-                    EpSynt.idPelatis = elm_sintayxosPancharis.GetAttribute("id");
+                    elmSpanID = element.GetAttribute("id");
+                    mCustomerRootID = elmSpanID;
+                    IWebElement elm_span_pelatis = driver.FindElement(By.XPath("//span[@id='" + elmSpanID + "']/../../.."));            
+                    IWebElement elm_pelatis = elm_span_pelatis.FindElements(By.TagName("input")).FirstOrDefault();
+                    EpSynt.idPelatis = elm_pelatis.GetAttribute("id");
                 }
                 else if (element.Text == "Ημερομηνία Συνταγής")
                 {
-                    elmeSpanText = element.GetAttribute("id");
+                    elmSpanID = element.GetAttribute("id");
 
-                    IWebElement elm_span_ImeromeniaSint = driver.FindElement(By.XPath("//span[@id='" + elmeSpanText + "']/../../.."));
+                    IWebElement elm_span_ImeromeniaSint = driver.FindElement(By.XPath("//span[@id='" + elmSpanID + "']/../../.."));
                     IWebElement elm_ImeromeniaSint = elm_span_ImeromeniaSint.FindElements(By.TagName("input")).FirstOrDefault();
                     EpSynt.idDateSintagis = elm_ImeromeniaSint.GetAttribute("id");
                 }
                 else if (element.Text == "Σχόλια")
                 {
-                    elmeSpanText = element.GetAttribute("id");
+                    elmSpanID = element.GetAttribute("id");
 
-                    IWebElement elm_span_comments = driver.FindElement(By.XPath("//span[@id='" + elmeSpanText + "']/../../.."));
+                    IWebElement elm_span_comments = driver.FindElement(By.XPath("//span[@id='" + elmSpanID + "']/../../.."));
                     IWebElement elm_comments = elm_span_comments.FindElements(By.TagName("textarea")).FirstOrDefault();
                     EpSynt.idComments = elm_comments.GetAttribute("id");
                 }

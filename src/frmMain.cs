@@ -52,10 +52,9 @@ namespace sGeoponos
             // The whole run executes on the UI thread, so DoEvents is what lets the log box
             // repaint between steps.
             Application.DoEvents();
-            StreamWriter streamWriter = null;
             string filename = @"Log_" + DateTime.Now.ToString("yy.MM.dd") + ".txt";
             string fullPath = System.IO.Path.Combine(Application.StartupPath, filename);
-            streamWriter = new StreamWriter(fullPath, true, Encoding.UTF8);
+            StreamWriter streamWriter = new StreamWriter(fullPath, true, Encoding.UTF8);
             s = DateTime.Now.ToString("yy.MM.dd HH:mm:ss") + " " + s;
             streamWriter.WriteLine(s);
             streamWriter.Close();
@@ -68,27 +67,23 @@ namespace sGeoponos
         /// </summary>
         private void mLogResult(string mGeoponosID, string mPrescriptionID, prescription m_pre)
         {
-            StreamWriter streamWriter = null;
-            string s = "";
             string filename = @"Results.txt";
             string fullPath = System.IO.Path.Combine(Application.StartupPath, filename);
-            streamWriter = new StreamWriter(fullPath, true, Encoding.UTF8);
-            s = DateTime.Now.ToString("yy.MM.dd HH:mm:ss") + " " + mGeoponosID + " -> " + mPrescriptionID;
+            StreamWriter streamWriter = new StreamWriter(fullPath, true, Encoding.UTF8);
+            string s = DateTime.Now.ToString("yy.MM.dd HH:mm:ss") + " " + mGeoponosID + " -> " + mPrescriptionID;
             streamWriter.WriteLine(s);
             streamWriter.Close();
 
 
-            string connectionString = "";
             // The connection uses SQL Server authentication, with the server, database and
             // credentials all taken from the XML file.
-            connectionString = "Data Source=" + m_pre.mDBServerName + ";" +
+            string connectionString = "Data Source=" + m_pre.mDBServerName + ";" +
                                "Initial Catalog=" + m_pre.mDBName + ";" +
                                "User ID=" + m_pre.mDBUserName + ";" +
                                "Password=" + m_pre.mDBPassword;
 
 
-            SqlConnection sqlConnection = new SqlConnection(connectionString);
-            using (sqlConnection)
+            using (SqlConnection sqlConnection = new SqlConnection(connectionString))
             {
                 if(sqlConnection.State == System.Data.ConnectionState.Closed)
                 {
@@ -297,8 +292,7 @@ namespace sGeoponos
             mDelay(m_pre.mSpeed);
             // The ids are read after "Δημιουργία" opens the edit window, because the fields exist
             // only then.
-            EpeksergasiaSintagis EpSynt = new EpeksergasiaSintagis();
-            EpSynt = getEpeksergasiaSintagis(driver);
+            EpeksergasiaSintagis EpSynt = getEpeksergasiaSintagis(driver);
 
             mlog("ES -> " + JsonConvert.SerializeObject(EpSynt));
 
@@ -337,15 +331,11 @@ namespace sGeoponos
 
             js.ExecuteScript("$('#" + EpSynt.idComments + "').val(arguments[0]);", m_pre.mComments);
 
-            AddNewCustomer(m_pre, driver, ref EpSynt, ref IsNew);
+            AddNewCustomer(m_pre, driver, EpSynt, ref IsNew);
+            #endregion
 
-            if (IsNew)
+            if (!IsNew)
             {
-            }
-            else
-            {
-                #endregion
-
                 // Each line opens the line dialog, fills every field whose label is found, and
                 // saves it before the next line starts.
                 int ilines      = 0;
@@ -391,8 +381,6 @@ namespace sGeoponos
                         mDelay(m_pre.mSpeed);
                     }
                     
-                    var js = driver as IJavaScriptExecutor;
-
                     btns.Clear();
                     // Every span on the page is matched by exact label text, including the " *"
                     // suffix and spacing. If a label changes on the portal, that field is silently
@@ -409,7 +397,7 @@ namespace sGeoponos
                             IWebElement elm_span_perif_enotita = driver.FindElement(By.XPath("//span[@id='" + mElementID + "']/../../.."));
                             IWebElement elm_input_perif_enotita = elm_span_perif_enotita.FindElements(By.TagName("input")).FirstOrDefault();
                             elm_input_perif_enotita.Clear();
-                            js.ExecuteScript("$('#" + elm_input_perif_enotita.GetAttribute("id") + "').val(arguments[0]);", Convert.ToString(lin.mPerifEnotita));
+                            js.ExecuteScript("$('#" + elm_input_perif_enotita.GetAttribute("id") + "').val(arguments[0]);", lin.mPerifEnotita);
                             mDelay(m_pre.mSpeed);
                             mlog("Περιφερειακή ενότητα - ID: " + elm_input_perif_enotita.GetAttribute("id"));
                         }
@@ -419,7 +407,7 @@ namespace sGeoponos
                             IWebElement elm_span_dimos = driver.FindElement(By.XPath("//span[@id='" + mElementID + "']/../../.."));
                             IWebElement elm_input_dimos = elm_span_dimos.FindElements(By.TagName("input")).FirstOrDefault();
                             elm_input_dimos.Clear();
-                            js.ExecuteScript("$('#" + elm_input_dimos.GetAttribute("id") + "').val(arguments[0]);", Convert.ToString(lin.mDimos));
+                            js.ExecuteScript("$('#" + elm_input_dimos.GetAttribute("id") + "').val(arguments[0]);", lin.mDimos);
                             mlog("Δήμος - ID: " + elm_input_dimos.GetAttribute("id"));
                         }
                         else if (element.Text == "Έκταση/Κιλά")
@@ -428,7 +416,7 @@ namespace sGeoponos
                             IWebElement elm_span_ektasi_kila = driver.FindElement(By.XPath("//span[@id='" + mElementID + "']/../../.."));
                             IWebElement elm_input_ektasi_kila = elm_span_ektasi_kila.FindElements(By.TagName("input")).FirstOrDefault();
                             elm_input_ektasi_kila.Clear();
-                            js.ExecuteScript("$('#" + elm_input_ektasi_kila.GetAttribute("id") + "').val(arguments[0]);", Convert.ToString(lin.mEktasiKila));
+                            js.ExecuteScript("$('#" + elm_input_ektasi_kila.GetAttribute("id") + "').val(arguments[0]);", lin.mEktasiKila);
                             mlog("Έκταση/Κιλά - ID: " + elm_input_ektasi_kila.GetAttribute("id"));
                         }
                         else if (element.Text == "Καλλιέργεια *")
@@ -438,7 +426,7 @@ namespace sGeoponos
                             IWebElement elm_input_kalliergeia = elm_span_kalliergeia.FindElements(By.TagName("input")).FirstOrDefault();
                             elm_input_kalliergeia.Clear();
                             mDelay(m_pre.mSpeed);
-                            js.ExecuteScript("$('#" + elm_input_kalliergeia.GetAttribute("id") + "').val(arguments[0]);", Convert.ToString(lin.mKalliergia));
+                            js.ExecuteScript("$('#" + elm_input_kalliergeia.GetAttribute("id") + "').val(arguments[0]);", lin.mKalliergia);
                             mlog("Καλλιέργεια * - ID: " + elm_input_kalliergeia.GetAttribute("id"));
 
                             mElementID = elm_input_kalliergeia.GetAttribute("id");
@@ -451,8 +439,7 @@ namespace sGeoponos
                             mDelay(m_pre.mSpeed);
                             try
                             {
-                                string mPopupID = "";
-                                mPopupID = mElementID.Replace("-real", "-pp");
+                                string mPopupID = mElementID.Replace("-real", "-pp");
                                 // Picks the first cell of the popup list. If the popup does not
                                 // show within 30 seconds, the failure is only logged and the line
                                 // continues with the typed value.
@@ -472,7 +459,7 @@ namespace sGeoponos
                             IWebElement elm_span_aitia = driver.FindElement(By.XPath("//span[@id='" + mElementID + "']/../../.."));
                             IWebElement elm_input_aitia = elm_span_aitia.FindElements(By.TagName("input")).FirstOrDefault();
                             elm_input_aitia.Clear();
-                            js.ExecuteScript("$('#" + elm_input_aitia.GetAttribute("id") + "').val(arguments[0]);", Convert.ToString(lin.mAitia));
+                            js.ExecuteScript("$('#" + elm_input_aitia.GetAttribute("id") + "').val(arguments[0]);", lin.mAitia);
                             mDelay(m_pre.mSpeed);
                             mlog("Αιτία * - ID: " + elm_input_aitia.GetAttribute("id"));
                         }
@@ -503,8 +490,7 @@ namespace sGeoponos
 
                             try
                             {
-                                string mPopupID = "";
-                                mPopupID = mElementID.Replace("-real", "-pp");
+                                string mPopupID = mElementID.Replace("-real", "-pp");
                                 mlog("Wait for list Button [" + mPopupID + "]");
                                 mDelay(m_pre.mSpeed);
                                 // Here the second row's first cell is clicked, unlike the crop
@@ -700,9 +686,7 @@ namespace sGeoponos
                                 // native click is followed by a script click on the same element.
                                 IWebElement elm = driver.FindElement(By.Id(EpSynt.idbtnOristikopoiisi));
                                 elm.Click();
-                                IJavaScriptExecutor executor = driver as IJavaScriptExecutor;
-
-                                executor.ExecuteScript("$('#" + elm.GetAttribute("id") + "')[0].click();");
+                                js.ExecuteScript("$('#" + elm.GetAttribute("id") + "')[0].click();");
 
                                 break;
                             }
@@ -750,11 +734,11 @@ namespace sGeoponos
 
                         // The order is fixed: invoice data must be confirmed in the popup before
                         // EktiposiSyntagis refreshes the page to print.
-                        AmesiPolisiType(m_pre, ref driver);
+                        AmesiPolisiType(m_pre, driver);
 
 
                         mlog("PAME GIA EKTYPOSI");
-                        EktiposiSyntagis(m_pre, ref driver);
+                        EktiposiSyntagis(m_pre, driver);
 
                     }
                     catch (Exception ex)
@@ -787,8 +771,7 @@ namespace sGeoponos
                 // one, nothing is recorded.
                 if (NewPrescription != LastKnownPrescription)
                 {
-                    int mGeoponosID = m_pre.mGeoponosID;
-                    mLogResult(mGeoponosID.ToString(), NewPrescription, m_pre);
+                    mLogResult(m_pre.mGeoponosID.ToString(), NewPrescription, m_pre);
                 }
 
                 // Quits the browser with its driver and exits the application only when the XML
@@ -812,7 +795,7 @@ namespace sGeoponos
         /// input gets the invoice number and the second the invoice date; any further inputs are
         /// left alone. It then presses only the first button in that popup.
         /// </summary>
-        private void AmesiPolisiType(prescription m_pre, ref IWebDriver drv)
+        private void AmesiPolisiType(prescription m_pre, IWebDriver drv)
         {
             List<IWebElement> btns = driver.FindElement(By.ClassName("z-popup-content")).FindElements(By.TagName("input")).ToList();
 
@@ -855,7 +838,7 @@ namespace sGeoponos
         /// "Ενέργειες" menu. It skips the first menu item and clicks the second, then presses the
         /// first button of the popup that follows.
         /// </summary>
-        private void EktiposiSyntagis(prescription m_pre, ref IWebDriver drv)
+        private void EktiposiSyntagis(prescription m_pre, IWebDriver drv)
         {
             mDelay(m_pre.mSpeed);
 
@@ -917,7 +900,7 @@ namespace sGeoponos
         /// name, saves, and refreshes the page. The refresh discards the open prescription window,
         /// which is why the caller has to start the prescription over.
         /// </summary>
-        private void AddNewCustomer(prescription m_pre, IWebDriver drv, ref EpeksergasiaSintagis EpSynt, ref bool IsNew)
+        private void AddNewCustomer(prescription m_pre, IWebDriver drv, EpeksergasiaSintagis EpSynt, ref bool IsNew)
         {
 
             /*
@@ -1313,7 +1296,7 @@ namespace sGeoponos
 
         private void btnTest_Click(object sender, EventArgs e)
         {
-            prescription perscription = LoadSettings();
+            LoadSettings();
         }
     }
 }
